@@ -1,0 +1,8 @@
+namespace EtecSdkHawkPlugInDemo
+{
+	/// <summary>
+	/// Dummy class to document the namespace
+	/// </summary>
+	class NamespaceDoc
+	{ }
+}

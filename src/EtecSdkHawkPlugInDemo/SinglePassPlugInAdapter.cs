@@ -1,5 +1,4 @@
 using System;
-using System.Reflection;
 using System.Runtime.InteropServices;
 using WELROTRO.DownloadImageHelper;
 using WELROTRO.Interop.EtecDOM;

@@ -128,9 +128,9 @@ namespace WELROTRO.EtecSdkHawkPlugInDemo
 			ppProcedureStream = helper.CreateProcedureStream();
 			pImageOut = helper.CreateNativeSegments();
 
-			// Only reached after the call for pass 5 (counter 4), once counter becomes 6; that
+			// Reached by the call for pass 5 (counter 4), once counter becomes 5; that
 			// call's outputs are already assigned before the exception is thrown.
-			if (_passCounter > s_totalPasses)
+			if (_passCounter >= s_totalPasses)
 			{
 				throw new COMException("Finish", 273153);
 			}

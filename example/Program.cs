@@ -108,7 +108,7 @@ class Program
 			string where = at.Space == ADDRESS_SPACE.DeviceMemory ? "object " + at.ObjectIndex + " property " + at.PropertyId : "address " + at.BaseAddress;
 			Console.WriteLine("  segment {0} {1}, {2} bytes: {3}", at.Space, where, seg.Data.Length, BitConverter.ToString(seg.Data));
 		}
-		foreach (string line in Encoding.ASCII.GetString(procedures.ToArray()).Split(new char[] {'\n'}, StringSplitOptions.RemoveEmptyEntries))
+		foreach (string line in ImageHelper.ReadProcedureLines(procedures))
 		{
 			string shown = line.StartsWith("ProgressText ") ? " \"" + s_progress.Texts[uint.Parse(line.Substring(13))] + "\"" : "";
 			Console.WriteLine("  " + line + shown);

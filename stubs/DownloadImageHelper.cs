@@ -115,7 +115,7 @@ namespace WELROTRO.DownloadImageHelper
 			}
 			if (procedureStream != null)
 			{
-				foreach (string line in Encoding.ASCII.GetString(procedureStream.ToArray()).Split(new char[] {'\n'}, System.StringSplitOptions.RemoveEmptyEntries))
+				foreach (string line in ReadProcedureLines(procedureStream))
 				{
 					_procedures.Add(new Procedure(line));
 				}
@@ -159,6 +159,12 @@ namespace WELROTRO.DownloadImageHelper
 			IMAGE_SEGMENTS image = new IMAGE_SEGMENTS();
 			image.Segments = _segments.ToArray();
 			return image;
+		}
+
+		// The procedure stream's lines, one procedure each.
+		public static string[] ReadProcedureLines(IStream procedureStream)
+		{
+			return Encoding.ASCII.GetString(procedureStream.ToArray()).Split(new char[] {'\n'}, System.StringSplitOptions.RemoveEmptyEntries);
 		}
 
 		public IStream CreateProcedureStream()

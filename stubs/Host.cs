@@ -2,7 +2,6 @@
 // device would, and the progress object that keeps what it was told to show.
 using System;
 using System.Collections.Generic;
-using System.Text;
 using WELROTRO.DownloadImageHelper;
 using WELROTRO.Interop.EtecDOM;
 using WELROTRO.Interop.EtecHawk;
@@ -45,7 +44,7 @@ namespace DownloadHost
 		{
 			ImageHelper helper = new ImageHelper();
 			helper.Attach(image, null);
-			foreach (string line in Encoding.ASCII.GetString(procedureStream.ToArray()).Split('\n'))
+			foreach (string line in ImageHelper.ReadProcedureLines(procedureStream))
 			{
 				string[] words = line.Split(' ');
 				ImageSegment seg;

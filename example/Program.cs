@@ -15,7 +15,8 @@ class Program
 
 	static void Main(string[] args)
 	{
-		Device device = new Device();
+		DeviceData data = new DeviceData();
+		Device device = data.Device;
 		device.ProgramVersion = Convert.ToInt16(args[0], 16);
 		device.RunningVersion = Convert.ToByte(args[1], 16);
 		if (args.Length > 2)
@@ -33,7 +34,7 @@ class Program
 		Console.WriteLine("Single-pass download");
 		IMAGE_SEGMENTS image;
 		IStream procedures;
-		new SinglePassPlugInAdapter().CreateImage(device, null, 0, s_progress, 0, out image, out procedures);
+		new SinglePassPlugInAdapter().CreateImage(data, null, 0, s_progress, 0, out image, out procedures);
 		Print(image, procedures);
 
 		Console.WriteLine("Multi-pass download");
@@ -46,7 +47,7 @@ class Program
 			short percent = 0;
 			try
 			{
-				adapter.MultiPassCreateImage(device, null, 0, s_progress, 0, ref image, out imageOut, out procedures, out percent);
+				adapter.MultiPassCreateImage(data, null, 0, s_progress, 0, ref image, out imageOut, out procedures, out percent);
 			}
 			catch (COMException e) when (e.ErrorCode == 273153)
 			{
@@ -66,7 +67,7 @@ class Program
 				Console.WriteLine("Failed: 0x{0:X8}", hr);
 				try
 				{
-					adapter.OnExecutionFailed(hr, device, null, 0, s_progress, 0, ref imageOut);
+					adapter.OnExecutionFailed(hr, data, null, 0, s_progress, 0, ref imageOut);
 				}
 				catch (Exception e)
 				{

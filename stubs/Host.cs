@@ -8,7 +8,7 @@ using WELROTRO.Interop.EtecHawk;
 
 namespace DownloadHost
 {
-	public class Device : IDevice, IApplicationProgram, IDeviceExtData, IDeviceData
+	public class Device : IDevice, IApplicationProgram, IDeviceExtData
 	{
 		public const int E_FAIL = unchecked((int) 0x80004005);
 
@@ -31,11 +31,6 @@ namespace DownloadHost
 		{
 			object data;
 			return ExtData.TryGetValue(name, out data) ? data : DBNull.Value;
-		}
-
-		public void get_DeviceRef(out object ppDevice)
-		{
-			ppDevice = this;
 		}
 
 		// Runs the procedures on the image, filling its segments with what is loaded; the HRESULT,
@@ -81,6 +76,17 @@ namespace DownloadHost
 			}
 			image.Segments = helper.CreateNativeSegments().Segments;
 			return 0;
+		}
+	}
+
+	// The device's data in the project, which the host hands to the plug-ins: not the device itself.
+	public class DeviceData : IDeviceData
+	{
+		public Device Device = new Device();
+
+		public void get_DeviceRef(out object ppDevice)
+		{
+			ppDevice = Device;
 		}
 	}
 

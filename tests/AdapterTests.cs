@@ -12,7 +12,7 @@ using Xunit;
 // The adapters called as the host calls them, with the device and progress stand-ins.
 public class AdapterTests
 {
-	private Device _device = new Device();
+	private DeviceData _data = new DeviceData();
 	private Progress _progress = new Progress();
 	private MultiPassPlugInAdapter _adapter = new MultiPassPlugInAdapter();
 	private List<short> _percents = new List<short>();
@@ -28,7 +28,7 @@ public class AdapterTests
 	private byte[] SinglePass()
 	{
 		IMAGE_SEGMENTS image;
-		new SinglePassPlugInAdapter().CreateImage(_device, null, 0, _progress, 0, out image, out _procedures);
+		new SinglePassPlugInAdapter().CreateImage(_data, null, 0, _progress, 0, out image, out _procedures);
 		return SegmentData(image, 512);
 	}
 
@@ -42,7 +42,7 @@ public class AdapterTests
 			short percent = 0;
 			try
 			{
-				_adapter.MultiPassCreateImage(_device, null, 0, _progress, 0, ref image, out imageOut, out _procedures, out percent);
+				_adapter.MultiPassCreateImage(_data, null, 0, _progress, 0, ref image, out imageOut, out _procedures, out percent);
 			}
 			catch (COMException e)
 			{
@@ -50,7 +50,7 @@ public class AdapterTests
 				return e;
 			}
 			_percents.Add(percent);
-			_device.Run(imageOut, _procedures);
+			_data.Device.Run(imageOut, _procedures);
 			image = imageOut;
 		}
 	}
@@ -70,7 +70,7 @@ public class AdapterTests
 	public void SinglePassPatchesRegisteredNameAtOffset100()
 	{
 		Assert.Equal(new byte[256], SinglePass());
-		_device.ExtData["RegisteredForThisName"] = new byte[] {1, 2, 3};
+		_data.Device.ExtData["RegisteredForThisName"] = new byte[] {1, 2, 3};
 		byte[] expected = new byte[256];
 		expected[100] = 1;
 		expected[101] = 2;
@@ -81,8 +81,8 @@ public class AdapterTests
 	[Fact]
 	public void MultiPassRunsFivePassesThenFinishes()
 	{
-		_device.ProgramVersion = 0x21;
-		_device.RunningVersion = 0x23;
+		_data.Device.ProgramVersion = 0x21;
+		_data.Device.RunningVersion = 0x23;
 		Assert.Equal(273153, Download().ErrorCode);
 		Assert.Equal(new short[] {20, 40, 60, 80, 100}, _percents);
 		Assert.Contains("PropWriteDirect", Encoding.ASCII.GetString(_procedures.ToArray()));
@@ -92,8 +92,8 @@ public class AdapterTests
 	[Fact]
 	public void MultiPassRejectsAnotherMajorVersionAtPass2()
 	{
-		_device.ProgramVersion = 0x21;
-		_device.RunningVersion = 0x31;
+		_data.Device.ProgramVersion = 0x21;
+		_data.Device.RunningVersion = 0x31;
 		Assert.Throws<NotSupportedException>(() => Download());
 		Assert.Equal(new short[] {20, 40}, _percents);
 	}
@@ -102,10 +102,10 @@ public class AdapterTests
 	public void FailedPassReportsOnlyFailures()
 	{
 		IMAGE_SEGMENTS image = new IMAGE_SEGMENTS();
-		_adapter.OnExecutionFailed(0x0C00FF00, _device, null, 0, _progress, 0, ref image);
+		_adapter.OnExecutionFailed(0x0C00FF00, _data, null, 0, _progress, 0, ref image);
 		Assert.Empty(_progress.Errors);
 		// Mono has no Marshal.GetExceptionCode: it throws after the error is reported.
-		Assert.Throws<PlatformNotSupportedException>(() => _adapter.OnExecutionFailed(Device.E_FAIL, _device, null, 0, _progress, 0, ref image));
+		Assert.Throws<PlatformNotSupportedException>(() => _adapter.OnExecutionFailed(Device.E_FAIL, _data, null, 0, _progress, 0, ref image));
 		Assert.Equal(new string[] {"0x80004005 We produced that error ourselves. Nothing went wrong with our devive"}, _progress.Errors);
 	}
 
@@ -114,13 +114,13 @@ public class AdapterTests
 	{
 		IMAGE_SEGMENTS image = new IMAGE_SEGMENTS();
 		Assert.Equal("No parameters read", FormatDeviceInfo(image));
-		_device.UserMemory = new byte[] {1, 2, 3, 4, 5, 6, 7, 0xAB};
+		_data.Device.UserMemory = new byte[] {1, 2, 3, 4, 5, 6, 7, 0xAB};
 		IMAGE_SEGMENTS read = null;
 		short percent;
 		COMException finish = Assert.Throws<COMException>(() => _adapter.SpecifyNextDeviceInfoRead(null, 0, _progress, ref image, out read, out _procedures, out percent));
 		Assert.Equal(273153, finish.ErrorCode);
 		Assert.Equal(new byte[8], SegmentData(read, 16384));
-		Assert.Equal(0, _device.Run(read, _procedures));
+		Assert.Equal(0, _data.Device.Run(read, _procedures));
 		Assert.Equal("Data: 0x01 0x02 0x03 0x04 0x05 0x06 0x07 0xab ", FormatDeviceInfo(read));
 	}
 }

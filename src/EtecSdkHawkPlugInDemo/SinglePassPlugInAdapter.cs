@@ -36,7 +36,10 @@ namespace EtecSdkHawkPlugInDemo
 
 			if (seg!=null)
 			{
-				ReadAndModifyDeviceExtData(pDeviceData as IDevice, seg);
+				// The device data only refers to the device, which holds the ext data.
+				object obj;
+				pDeviceData.get_DeviceRef(out obj);
+				ReadAndModifyDeviceExtData(obj as IDevice, seg);
 			}
 			else
 			{

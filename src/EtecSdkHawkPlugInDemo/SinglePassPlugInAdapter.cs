@@ -18,14 +18,14 @@ namespace EtecSdkHawkPlugInDemo
 			IDeviceData pDeviceData,
 			IDeviceDescriptor pTarget,
 			DEVICE_ACCESS_TYPE eDeviceAccess,
-			WELROTRO.Interop.EtecHawk.HawkProgressGear pCallback,
+			HawkProgressGear pCallback,
 			uint dwOptions,
 			out IMAGE_SEGMENTS pImage,
 			out IStream ppProcedureStream)
 		{
 			// The standard image is built first and then only patched, so every other content
 			// comes from the standard implementation.
-			IDeviceCreateImage impl = new StdDeviceCreateImageClass() as IDeviceCreateImage;
+			IDeviceCreateImage impl = new StdDeviceCreateImageClass();
 			impl.CreateImage(pDeviceData, pTarget, eDeviceAccess, pCallback, dwOptions, out pImage, out ppProcedureStream);
 			
 			ImageHelper helper = new ImageHelper();
@@ -61,15 +61,14 @@ namespace EtecSdkHawkPlugInDemo
 		
 			// DBNull means no registration data is stored; the image then stays as the standard
 			// one built it.
-			if (!(obj is System.DBNull))
+			if (!(obj is DBNull))
 			{
 				//Read OK
 				byte[] bytes = (byte[]) obj;
 			
-				byte[] sourceArray = segment.Data;
 				// Copies into the segment from offset 100; the data must fit within the segment,
 				// or Array.Copy throws.
-				Array.Copy(bytes, 0, sourceArray, 100, bytes.GetLength(0));
+				Array.Copy(bytes, 0, segment.Data, 100, bytes.GetLength(0));
 			}
 		}
 	}

@@ -65,10 +65,7 @@ namespace WELROTRO.EtecSdkHawkPlugInDemo
 				}
 				case 1:
 				{
-					object obj;
-					pDeviceData.get_DeviceRef(out obj);
-
-					helper.Attach( pImageIn, null);
+					helper.Attach(pImageIn, null);
 
 					ReadApplicationProgramVersion(helper);
 					
@@ -138,7 +135,7 @@ namespace WELROTRO.EtecSdkHawkPlugInDemo
 
 		private void ReadApplicationProgramVersion(ImageHelper helper)
 		{
-			ResourceLocation loc = new ResourceLocation(ADDRESS_SPACE.DeviceMemory, (ushort) 3, (ushort) 13);
+			ResourceLocation loc = new ResourceLocation(ADDRESS_SPACE.DeviceMemory, 3, 13);
 
 			// Five bytes sized for what the load procedure at 3/13 returns;
 			// CheckApplicationProgramVersion reads the last one, index 4.
@@ -156,7 +153,7 @@ namespace WELROTRO.EtecSdkHawkPlugInDemo
 
 		private void CheckApplicationProgramVersion(ImageHelper helper, IDeviceData deviceData)
 		{
-			ImageSegment seg = helper.FindImageSegment(new ResourceLocation(ADDRESS_SPACE.DeviceMemory, (ushort) 3, (ushort) 13));
+			ImageSegment seg = helper.FindImageSegment(new ResourceLocation(ADDRESS_SPACE.DeviceMemory, 3, 13));
 
 			//Read script data
 			byte actVersion = seg.Data[4];
@@ -189,7 +186,7 @@ namespace WELROTRO.EtecSdkHawkPlugInDemo
 			ref IMAGE_SEGMENTS pImage)
 		{
 			// Compared as unsigned, so any result with the high bit set also passes the threshold.
-			if ( (uint) hrResult > (uint) 0x0C00FF00)
+			if ( (uint) hrResult > 0x0C00FF00)
 			{
 				((IHawkUICallback) pCallback).OnError(hrResult, ErrorInfoHelper.CreateErrorInfo("We produced that error ourselves. Nothing went wrong with our devive"), 5);
 				// A code of 2 is treated as a user abort and turned into E_ABORT so the download
